@@ -233,7 +233,7 @@ namespace XDAPQVDL
                     // over to 00:00 on the next day.
                     DateTime timestamp = dataPoint.TimestampUTC.Date;
                     TimeSpan ticks = dataPoint.TimestampUTC - timestamp;
-                    double minutes = Math.Round(ticks.TotalMinutes);
+                    double minutes = Math.Round(ticks.TotalMinutes, MidpointRounding.AwayFromZero);
                     DateTime alignedTimestamp = timestamp.AddMinutes(minutes);
                     double value = dataPoint.Value;
 
@@ -371,10 +371,8 @@ namespace XDAPQVDL
             if (!double.TryParse(eventPollingMinutesString, out double eventPollingMinutes))
                 eventPollingMinutes = 5.0D;
 
-            // The value is read from TrendPollingHours but stored and used as minutes, so a
-            // configured 12 means a 12-minute period.
-            if (!double.TryParse(trendPollingHoursString, out double trendPollingMinutes))
-                trendPollingMinutes = 12.0D;
+            if (!double.TryParse(trendPollingHoursString, out double trendPollingHours))
+                trendPollingHours = 12.0D;
 
             if (!double.TryParse(waveformWaitMinutesString, out double waveformWaitMinutes))
                 waveformWaitMinutes = 2.0D;
@@ -383,7 +381,7 @@ namespace XDAPQVDL
             {
                 ConnectionString = connectionString,
                 EventPollingMinutes = eventPollingMinutes,
-                TrendPollingMinutes = trendPollingMinutes,
+                TrendPollingMinutes = trendPollingHours * 60.0D,
                 WaveformWaitMinutes = waveformWaitMinutes
             };
         }
