@@ -50,10 +50,7 @@ namespace GSF.Data
         public T ExecuteScalar<T>(string sqlFormat, params object[] parameters)
         {
             using (DbCommand command = CreateCommand(sqlFormat, parameters))
-            {
-                object value = command.ExecuteScalar();
-                return value is null || value is DBNull ? default(T) : (T)DataRowExtensions.ConvertTo(value, typeof(T));
-            }
+                return DataRowExtensions.ConvertTo<T>(command.ExecuteScalar());
         }
 
         public DataTable RetrieveData(string sqlFormat, params object[] parameters)
@@ -97,8 +94,15 @@ namespace GSF.Data
     {
         public static T ConvertField<T>(this DataRow row, string field)
         {
-            object value = row[field];
-            return value is DBNull ? default(T) : (T)ConvertTo(value, typeof(T));
+            return ConvertTo<T>(row[field]);
+        }
+
+        /// <summary>
+        /// No value or DBNull gives default(T).
+        /// </summary>
+        internal static T ConvertTo<T>(object value)
+        {
+            return value is null || value is DBNull ? default(T) : (T)ConvertTo(value, typeof(T));
         }
 
         /// <summary>

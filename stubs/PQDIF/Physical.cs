@@ -101,7 +101,6 @@ namespace GSF.PQDIF.Physical
             public byte ElementType;
             public PhysicalType TypeOfValue;
             public byte[] Data;
-            public int Count;
             public CollectionElement Collection;
         }
 
@@ -135,14 +134,14 @@ namespace GSF.PQDIF.Physical
             AddScalar(tag, scalar.TypeOfValue, scalar.Value);
         }
 
-        public void AddVector(Guid tag, PhysicalType typeOfValue, int count, byte[] values)
+        public void AddVector(Guid tag, PhysicalType typeOfValue, byte[] values)
         {
-            m_entries.Add(new Entry { Tag = tag, ElementType = VectorType, TypeOfValue = typeOfValue, Data = values, Count = count });
+            m_entries.Add(new Entry { Tag = tag, ElementType = VectorType, TypeOfValue = typeOfValue, Data = values });
         }
 
         public void AddVector(Guid tag, VectorElement vector)
         {
-            AddVector(tag, vector.TypeOfValue, vector.Size, vector.Values);
+            AddVector(tag, vector.TypeOfValue, vector.Values);
         }
 
         public void AddUnsignedInteger4(Guid tag, uint value)
@@ -177,7 +176,7 @@ namespace GSF.PQDIF.Physical
         public void AddString(Guid tag, string value)
         {
             byte[] data = Encoding.ASCII.GetBytes(value + "\0");
-            AddVector(tag, PhysicalType.Char1, data.Length, data);
+            AddVector(tag, PhysicalType.Char1, data);
         }
 
         public byte[] ToArray()
@@ -212,7 +211,7 @@ namespace GSF.PQDIF.Physical
                 else if (entry.ElementType == VectorType)
                 {
                     size = Pad(4 + entry.Data.Length);
-                    writer.Write(entry.Count);
+                    writer.Write(entry.Data.Length / GetByteSize(entry.TypeOfValue));
                     writer.Write(entry.Data);
                 }
                 else

@@ -30,7 +30,7 @@ namespace GSF.PQDIF.Logical
             CollectionElement root = new CollectionElement();
             // Version 1.5, compatible with 1.5: { 1, 5, 1, 5 } as little-endian UINT4s
             byte[] version = { 1, 0, 0, 0, 5, 0, 0, 0, 1, 0, 0, 0, 5, 0, 0, 0 };
-            root.AddVector(Tag.VersionInfo, PhysicalType.UnsignedInteger4, 4, version);
+            root.AddVector(Tag.VersionInfo, PhysicalType.UnsignedInteger4, version);
             root.AddString(Tag.FileName, FileName);
             root.AddTimestamp(Tag.Creation, DateTime.UtcNow);
             root.AddUnsignedInteger4(Tag.CompressionStyleID, (uint)CompressionStyle);
