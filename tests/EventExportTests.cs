@@ -13,8 +13,8 @@ namespace XDAPQVDL.Tests
         [Fact]
         public void ExportsEachValidDisturbanceToItsOwnFile()
         {
-            List<Channel> channels = WaitFor(() => PqdifReader.ReadChannels(FirstEventFile, out _));
-            WaitFor(() => PqdifReader.ReadChannels(SecondEventFile, out _));
+            List<Channel> channels = WaitFor(() => PqdifReader.ReadChannels(FirstEventFile));
+            WaitFor(() => PqdifReader.ReadChannels(SecondEventFile));
 
             foreach ((string name, uint phase, double duration, double magnitude) in new[] { ("VAN", 1u, 0.1, 80.0), ("VBN", 2u, 0.2, 81.0), ("VCN", 3u, 0.3, 82.0) })
             {
@@ -47,8 +47,8 @@ namespace XDAPQVDL.Tests
         [Fact]
         public void LeavesOutWaveformsWithoutSamplesAndWaitsForMissingOnes()
         {
-            List<Channel> first = WaitFor(() => PqdifReader.ReadChannels(FirstEventFile, out _));
-            List<Channel> second = WaitFor(() => PqdifReader.ReadChannels(SecondEventFile, out string source));
+            List<Channel> first = WaitFor(() => PqdifReader.ReadChannels(FirstEventFile));
+            List<Channel> second = WaitFor(() => PqdifReader.ReadChannels(SecondEventFile));
 
             Assert.Equal(new[] { "VAN", "VBN", "VCN", "V1", "V2", "V3", "I1", "I2" }, first.Select(channel => channel.Name));
             Assert.Equal(new[] { "VAN", "VBN", "VCN", "V1", "V2" }, second.Select(channel => channel.Name));
@@ -62,12 +62,12 @@ namespace XDAPQVDL.Tests
         [Fact]
         public void SecondPassStartsAfterTheSavedEventID()
         {
-            WaitFor(() => PqdifReader.ReadChannels(FirstEventFile, out _));
+            WaitFor(() => PqdifReader.ReadChannels(FirstEventFile));
             WaitUntil(() => LastEventID() == 2);
             DateTime firstWritten = File.GetLastWriteTimeUtc(FirstEventFile);
 
             Execute("INSERT INTO vXDADisturbanceData VALUES (1, 4, 'SiteA', @p0, 0.1, 70.0, 0.1, 71.0, 0.1, 72.0, '120')", FirstEventStart.AddHours(1.0D));
-            List<Channel> channels = WaitFor(() => PqdifReader.ReadChannels(Path.Combine("export", "SiteA", "20261201T093015250-4-event.pqd"), out _));
+            List<Channel> channels = WaitFor(() => PqdifReader.ReadChannels(Path.Combine("export", "SiteA", "20261201T093015250-4-event.pqd")));
 
             Assert.Equal(new[] { "VAN", "VBN", "VCN" }, channels.Select(channel => channel.Name));
             Assert.Equal(firstWritten, File.GetLastWriteTimeUtc(FirstEventFile));

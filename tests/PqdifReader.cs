@@ -52,7 +52,6 @@ namespace XDAPQVDL.Tests
         }
 
         // Tags, from the facts
-        private static readonly Guid NameDS = new Guid("b48d8587-f5f5-11cf-9d89-0080c72e70a3");
         private static readonly Guid ChannelDefns = new Guid("b48d858d-f5f5-11cf-9d89-0080c72e70a3");
         private static readonly Guid ChannelName = new Guid("b48d8590-f5f5-11cf-9d89-0080c72e70a3");
         private static readonly Guid PhaseID = new Guid("b48d8591-f5f5-11cf-9d89-0080c72e70a3");
@@ -75,12 +74,10 @@ namespace XDAPQVDL.Tests
         /// <summary>
         /// The channels of a file holding a container, a data source and one observation.
         /// </summary>
-        public static List<Channel> ReadChannels(string path, out string dataSourceName)
+        public static List<Channel> ReadChannels(string path)
         {
             List<Element> records = ReadRecords(File.ReadAllBytes(path));
-            Element dataSource = records[1];
-            List<Element> definitions = dataSource[ChannelDefns].Children;
-            dataSourceName = dataSource[NameDS].Text;
+            List<Element> definitions = records[1][ChannelDefns].Children;
 
             return records[2][ChannelInstances].Children.Select(instance =>
             {

@@ -17,7 +17,7 @@ namespace XDAPQVDL.Tests
 
         private static List<Channel> ReadTrendFile(string source, DateTime day)
         {
-            return WaitFor(() => PqdifReader.ReadChannels(Path.Combine("export", source, $"{day:yyyyMMdd}-trend.pqd"), out _));
+            return WaitFor(() => PqdifReader.ReadChannels(Path.Combine("export", source, $"{day:yyyyMMdd}-trend.pqd")));
         }
 
         [Fact]
