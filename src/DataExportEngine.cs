@@ -413,10 +413,20 @@ namespace XDAPQVDL
         private void StartEventTimer()
         {
             Action timerAction = null;
+            XDocument configuration = new XDocument();
 
             timerAction = () =>
             {
-                XDocument configuration = GetConfiguration();
+                // While the file is missing or unreadable, the last configuration read, or the
+                // defaults, sets the period; LoadEvents reads the file again and logs the failure.
+                try
+                {
+                    configuration = GetConfiguration();
+                }
+                catch (Exception)
+                {
+                }
+
                 double eventPollingMinutes = GetPMEInfo(configuration).EventPollingMinutes;
                 // Minutes are converted to milliseconds; 5 minutes is 300000. The int cast limits
                 // the period to about 24.8 days.
@@ -742,12 +752,12 @@ namespace XDAPQVDL
             SeriesInstance timeSeries = channelInstance.AddNewSeriesInstance();
             timeSeries.SeriesScale = new ScalarElement();
             timeSeries.SeriesScale.TypeOfValue = PhysicalType.Real8;
-            // The time series is stored as start, count and increment scaled by the sample period.
-            // With a frequency of 7680 Hz, each step is 1/7680 s.
+            // The time series is stored as the number of rates, then the count and increment of
+            // each, scaled by the sample period. With a frequency of 7680 Hz, each step is 1/7680 s.
             timeSeries.SeriesScale.SetReal8(1.0D / frequency);
             
-            // The layout is start 1, count and increment 1. Combined with the scale above, this
-            // spans sampleCount sampling periods.
+            // The layout is 1 rate of sampleCount points with increment 1. Combined with the scale
+            // above, this spans sampleCount sampling periods.
             List<float> scaleAndSampleData = new List<float> { 1, sampleCount, 1 };
             timeSeries.SeriesValues = new VectorElement();
             timeSeries.SeriesValues.TypeOfValue = PhysicalType.Real4;
@@ -798,10 +808,20 @@ namespace XDAPQVDL
         private void StartTrendingTimer()
         {
             Action timerAction = null;
+            XDocument configuration = new XDocument();
 
             timerAction = () =>
             {
-                XDocument configuration = GetConfiguration();
+                // While the file is missing or unreadable, the last configuration read, or the
+                // defaults, sets the period; LoadTrends reads the file again and logs the failure.
+                try
+                {
+                    configuration = GetConfiguration();
+                }
+                catch (Exception)
+                {
+                }
+
                 double trendPollingMinutes = GetPMEInfo(configuration).TrendPollingMinutes;
                 int trendPollingMilliseconds = (int)(trendPollingMinutes * 60.0D * 1000.0D);
 
