@@ -869,16 +869,16 @@ namespace XDAPQVDL
                 List<int> sources = connection.RetrieveData("SELECT ID FROM Source").AsEnumerable().Select(row => row.ConvertField<int>("ID")).ToList();
                 TableOperations<TrendPoint> trendTable = new TableOperations<TrendPoint>(connection);
 
-                // The day's window is half-open, from midnight up to but not including the next
-                // midnight.
+                // The day's window is half-open and starts 30 seconds before midnight, so it holds
+                // the points that align to that day's minutes: 23:59:30 aligns to the next day.
                 while (startDate < now && date < now)
                 {
                     // Limit trend data to one day increments
                     DateTime endDate = date.AddDays(1.0D).Date;
 
                     // Restrict query to one day of data
-                    RecordRestriction lowerBound = new RecordRestriction("TimestampUTC >= {0}", date);
-                    RecordRestriction upperBound = new RecordRestriction("TimestampUTC < {0}", endDate);
+                    RecordRestriction lowerBound = new RecordRestriction("TimestampUTC >= {0}", date.AddSeconds(-30.0D));
+                    RecordRestriction upperBound = new RecordRestriction("TimestampUTC < {0}", endDate.AddSeconds(-30.0D));
 
                     // Get the trend data for each source for the specified day
                     // Group the data by Source

@@ -71,9 +71,9 @@ namespace XDAPQVDL.Tests
 
             // Trends: Min, Max and Avg of a voltage channel and a power channel for SiteA, a current
             // channel for SiteB
-            AddTrend(1, "SiteA", 10, "Voltage", "RMS", "AN", "Min", (10, 4, 30, 118.0), (10, 5, 20, 117.0), (11, 0, 0, 119.0), (23, 59, 30, 116.0));
-            AddTrend(1, "SiteA", 11, "Voltage", "RMS", "AN", "Max", (10, 4, 30, 122.0), (10, 5, 20, 123.0), (23, 59, 30, 124.0));
-            AddTrend(1, "SiteA", 12, "Voltage", "RMS", "AN", "Avg", (10, 4, 30, 120.0), (10, 5, 20, 121.0), (23, 59, 30, 120.5));
+            AddTrend(1, "SiteA", 10, "Voltage", "RMS", "AN", "Min", (10, 4, 30, 118.0), (10, 5, 20, 117.0), (11, 0, 0, 119.0), (23, 59, 30, 116.0), (24, 1, 0, 115.0));
+            AddTrend(1, "SiteA", 11, "Voltage", "RMS", "AN", "Max", (10, 4, 30, 122.0), (10, 5, 20, 123.0), (23, 59, 30, 124.0), (24, 1, 0, 125.0));
+            AddTrend(1, "SiteA", 12, "Voltage", "RMS", "AN", "Avg", (10, 4, 30, 120.0), (10, 5, 20, 121.0), (23, 59, 30, 120.5), (24, 1, 0, 121.5));
             AddTrend(1, "SiteA", 13, "Power", "P", "Total", "Avg", (10, 4, 30, 2.5));
             AddTrend(2, "SiteB", 20, "Current", "RMS", "AN", "Avg", (12, 0, 0, 5.0));
 

@@ -54,10 +54,12 @@ namespace XDAPQVDL.Tests
             // Power values are times 1000
             Assert.Equal(new[] { 2500.0 }, yesterday[1].Series[1].Values);
 
-            // 23:59:30 goes to midnight in the next day's file
+            // 23:59:30 goes to midnight in the next day's file, beside that day's own points
             Assert.Equal("Voltage AN (RMS)", today[0].Name);
-            Assert.Equal(new[] { 0.0 }, today[0].Series[0].Values);
-            Assert.Equal(new[] { 116.0, 124.0, 120.5 }, today[0].Series.Skip(1).Select(series => series.Values.Single()));
+            Assert.Equal(new[] { 0.0, 60.0 }, today[0].Series[0].Values);
+            Assert.Equal(new[] { 116.0, 115.0 }, today[0].Series[1].Values);
+            Assert.Equal(new[] { 124.0, 125.0 }, today[0].Series[2].Values);
+            Assert.Equal(new[] { 120.5, 121.5 }, today[0].Series[3].Values);
         }
     }
 }
