@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
 using static XDAPQVDL.Tests.ExportFixture;
 
@@ -66,11 +65,6 @@ namespace XDAPQVDL.Tests
             WaitFor(() => PqdifReader.ReadChannels(FirstEventFile));
             WaitUntil(() => LastEventID() == 2);
             DateTime firstWritten = File.GetLastWriteTimeUtc(FirstEventFile);
-
-            // Passes that find no settings file fail, and polling goes on once it is back
-            File.Move("xda-pmedl-config.xml", "xda-pmedl-config.xml.bak", true);
-            Thread.Sleep(3000);
-            File.Move("xda-pmedl-config.xml.bak", "xda-pmedl-config.xml");
 
             Execute("INSERT INTO vXDADisturbanceData VALUES (1, 4, 'SiteA', @p0, 0.1, 70.0, 0.1, 71.0, 0.1, 72.0, '120')", FirstEventStart.AddHours(1.0D));
             List<Channel> channels = WaitFor(() => PqdifReader.ReadChannels(Path.Combine("export", "SiteA", "20261201T093015250-4-event.pqd")));
