@@ -188,15 +188,15 @@ namespace XDAPQVDL
             /// </summary>
             private void WriteTo(Stream stream)
             {
-                using (BinaryWriter reader = new BinaryWriter(stream, new UTF8Encoding(false), true))
+                using (BinaryWriter writer = new BinaryWriter(stream, new UTF8Encoding(false), true))
                 {
-                    reader.Write(SourceID);
-                    reader.Write(Source);
-                    reader.Write(Quantity);
-                    reader.Write(MeasurementType);
-                    reader.Write(MeasurementCharacteristic);
-                    reader.Write(Phase);
-                    reader.Write(SeriesType);
+                    writer.Write(SourceID);
+                    writer.Write(Source);
+                    writer.Write(Quantity);
+                    writer.Write(MeasurementType);
+                    writer.Write(MeasurementCharacteristic);
+                    writer.Write(Phase);
+                    writer.Write(SeriesType);
                 }
             }
         }
@@ -231,10 +231,10 @@ namespace XDAPQVDL
                     // Snaps the timestamp to the nearest whole minute from midnight. For example,
                     // 10:04:29 becomes 10:04 and 10:04:30 becomes 10:05. A point at 23:59:30 rolls
                     // over to 00:00 on the next day.
-                    DateTime timestamp = dataPoint.TimestampUTC.Date;
-                    TimeSpan ticks = dataPoint.TimestampUTC - timestamp;
-                    double minutes = Math.Round(ticks.TotalMinutes, MidpointRounding.AwayFromZero);
-                    DateTime alignedTimestamp = timestamp.AddMinutes(minutes);
+                    DateTime date = dataPoint.TimestampUTC.Date;
+                    TimeSpan timeOfDay = dataPoint.TimestampUTC - date;
+                    double minutes = Math.Round(timeOfDay.TotalMinutes, MidpointRounding.AwayFromZero);
+                    DateTime alignedTimestamp = date.AddMinutes(minutes);
                     double value = dataPoint.Value;
 
                     // Power values are multiplied by 1000 before storing; 2.5 becomes 2500.
@@ -257,9 +257,9 @@ namespace XDAPQVDL
 
                 using (BinaryReader reader = new BinaryReader(stream, new UTF8Encoding(false), true))
                 {
-                    int points = reader.ReadInt32();
+                    int count = reader.ReadInt32();
 
-                    for (int i = 0; i < points; i++)
+                    for (int i = 0; i < count; i++)
                     {
                         long timestampTicks = reader.ReadInt64();
                         double value = reader.ReadDouble();
@@ -659,7 +659,7 @@ namespace XDAPQVDL
         {
             QuantityMeasured quantityMeasured = QuantityMeasured.Voltage;
             Guid quantityCharacteristic = QuantityCharacteristic.RMS;
-            const QuantityUnits QuantityUnits = GSF.PQDIF.Logical.QuantityUnits.Percent;
+            QuantityUnits quantityUnits = QuantityUnits.Percent;
 
             ChannelInfo channelInfo = new ChannelInfo
             {
@@ -668,7 +668,7 @@ namespace XDAPQVDL
                 QuantityMeasured = quantityMeasured,
                 QuantityType = QuantityType.MagDurTime,
                 QuantityCharacteristic = quantityCharacteristic,
-                QuantityUnits = QuantityUnits,
+                QuantityUnits = quantityUnits,
                 TimeStorageMethods = StorageMethods.Values,
                 SeriesValueTypes = new[]
                 {
@@ -758,13 +758,13 @@ namespace XDAPQVDL
             
             // The layout is 1 rate of sampleCount points with increment 1. Combined with the scale
             // above, this spans sampleCount sampling periods.
-            List<float> scaleAndSampleData = new List<float> { 1, sampleCount, 1 };
+            List<float> timeData = new List<float> { 1, sampleCount, 1 };
             timeSeries.SeriesValues = new VectorElement();
             timeSeries.SeriesValues.TypeOfValue = PhysicalType.Real4;
-            timeSeries.SeriesValues.Size = scaleAndSampleData.Count;
+            timeSeries.SeriesValues.Size = timeData.Count;
 
-            for (int i = 0; i < scaleAndSampleData.Count; i++)
-                timeSeries.SeriesValues.SetReal4(i, scaleAndSampleData[i]);
+            for (int i = 0; i < timeData.Count; i++)
+                timeSeries.SeriesValues.SetReal4(i, timeData[i]);
 
             SeriesInstance dataSeries = channelInstance.AddNewSeriesInstance();
 
