@@ -144,7 +144,7 @@ namespace XDAPQVDL
             /// a field to one without the other breaks dictionary lookups.
             /// </summary>
             public bool Equals(TrendChannelKey other) => 
-                (object)other != null && 
+                other != null && 
                 SourceID == other.SourceID && 
                 Quantity == other.Quantity;
 
@@ -316,7 +316,7 @@ namespace XDAPQVDL
             .GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.DeclaredOnly)
             .Where(field => field.FieldType == typeof(Guid))
             .Select(field => (Guid)field.GetValue(null))
-            .ToDictionary(guid => GSF.PQDIF.Logical.QuantityCharacteristic.ToName(guid));
+            .ToDictionary(guid => QuantityCharacteristic.ToName(guid));
 
         /// <summary>
         /// Maps a series value type name to its GUID. ToDictionary throws at type initialization if
@@ -327,7 +327,7 @@ namespace XDAPQVDL
             .GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.DeclaredOnly)
             .Where(field => field.FieldType == typeof(Guid))
             .Select(field => (Guid)field.GetValue(null))
-            .ToDictionary(guid => GSF.PQDIF.Logical.SeriesValueType.ToString(guid));
+            .ToDictionary(guid => SeriesValueType.ToString(guid));
 
         #endregion
 
@@ -496,8 +496,7 @@ namespace XDAPQVDL
                     }
 
                     string sourceName = disturbance.Source;
-                    string dataSourceName = disturbance.Source;
-                    Log.Info($"[Site {siteID}] [Event {eventID}] Loading event for site [{dataSourceName}]...");
+                    Log.Info($"[Site {siteID}] [Event {eventID}] Loading event for site [{sourceName}]...");
 
                     DateTime startTimestampUTC = disturbance.StartTimestampUTC ?? default(DateTime);
                     // The file name carries the start time down to milliseconds plus the event ID.
@@ -515,7 +514,7 @@ namespace XDAPQVDL
                     container.CompressionStyle = CompressionStyle.RecordLevel;
                     container.CompressionAlgorithm = CompressionAlgorithm.Zlib;
 
-                    ObservationRecord observationRecord = ObservationRecord.CreateObservationRecord(DataSourceRecord.CreateDataSourceRecord(dataSourceName));
+                    ObservationRecord observationRecord = ObservationRecord.CreateObservationRecord(DataSourceRecord.CreateDataSourceRecord(sourceName));
                     LoadDisturbance(connection, observationRecord, disturbance);
 
                     // For one site, this wait can block the loop for up to WaveformWaitMinutes per
@@ -705,7 +704,7 @@ namespace XDAPQVDL
 
             // The nominal is set only when it is known.
             if (nominal != null)
-                magnitudeSeries.Definition.SeriesNominalQuantity = nominal ?? default(double);
+                magnitudeSeries.Definition.SeriesNominalQuantity = nominal.Value;
 
             magnitudeSeries.SeriesValues = new VectorElement();
             magnitudeSeries.SeriesValues.TypeOfValue = PhysicalType.Real8;
@@ -769,7 +768,7 @@ namespace XDAPQVDL
             SeriesInstance dataSeries = channelInstance.AddNewSeriesInstance();
 
             if (nominal != null)
-                dataSeries.Definition.SeriesNominalQuantity = nominal ?? default(double);
+                dataSeries.Definition.SeriesNominalQuantity = nominal.Value;
 
             // A missing scale is stored as 1 and a missing offset as 0, so the raw samples pass
             // through unchanged.
@@ -1169,7 +1168,7 @@ namespace XDAPQVDL
                 SeriesDefinition timeSeries = channelDefinition.AddNewSeriesDefinition();
                 timeSeries.QuantityCharacteristicID = QuantityCharacteristic.Instantaneous;
                 timeSeries.ValueTypeID = SeriesValueType.Time;
-                timeSeries.QuantityUnits = GSF.PQDIF.Logical.QuantityUnits.Seconds;
+                timeSeries.QuantityUnits = QuantityUnits.Seconds;
                 timeSeries.StorageMethodID = channelInfo.TimeStorageMethods;
 
                 foreach (Guid seriesValueType in channelInfo.SeriesValueTypes)
